@@ -1,0 +1,80 @@
+using System;
+using System.Globalization;
+
+namespace ReplicatorModule
+{
+    public class BlobAttributes
+    {
+        public DateTime CreateTime;
+        public DateTime ModTime;
+        public DateTime LastAccessTime;
+        public long Attributes;
+
+        public BlobAttributes(DateTime createTime, DateTime modTime, DateTime lastAccessTime, long attributes)
+        {
+            CreateTime = createTime.ToUniversalTime();
+            ModTime = modTime.ToUniversalTime();
+            LastAccessTime = lastAccessTime.ToUniversalTime();
+            Attributes = attributes;
+        }
+
+        public static BlobAttributes Parse(string input)
+        {
+            DateTimeFormatInfo dtfi = DateTimeFormatInfo.InvariantInfo;
+
+            int pos = input.IndexOf("MOD=");
+            if (pos < 0)
+            {
+                return null;
+            }
+            pos += "MOD=".Length;
+            int n = input.IndexOf(",", pos);
+            if (n < 0)
+            {
+                return null;
+            }
+            string firstDate = input.Substring(pos, n - pos);
+
+            DateTime ModTime = DateTime.Parse(firstDate, dtfi);
+            ModTime = ModTime.ToLocalTime();
+
+            DateTime LastAccessTime = ModTime;
+
+            pos = input.IndexOf("CREATE=");
+            if (pos < 0)
+            {
+                return null;
+            }
+            pos += "CREATE=".Length;
+            n = input.IndexOf(",", pos);
+            if (n < 0)
+            {
+                return null;
+            }
+            string secondDate = input.Substring(pos, n - pos);
+            DateTime CreateTime = DateTime.Parse(secondDate, dtfi);
+            CreateTime = CreateTime.ToLocalTime();
+
+            pos = input.IndexOf("ATTRIB=");
+            if (pos < 20)
+            {
+                return null;
+            }
+            pos += "ATTRIB=".Length;
+            long attributes = long.Parse(input.Substring(pos));
+
+            return new BlobAttributes(CreateTime, ModTime, LastAccessTime, attributes );
+        }
+
+        public override string ToString()
+        {
+            string myStr;
+            myStr = "MOD=" + ModTime.ToString("yyyy-MM-dd HH:mm:ss") 
+                + ", CREATE=" + CreateTime.ToString("yyyy-MM-dd HH:mm:ss") 
+                + ", ATTRIB=" + Attributes;
+            return myStr;
+        }
+    }
+
+
+}
