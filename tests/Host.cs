@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using CMPNetModule;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -20,6 +21,7 @@ namespace ReplicatorModule.Tests
         {
             CCustomerNetModuleBase.Variables["=isReplicator()"] = "TRUE";
             CCustomerNetModuleBase.Variables["WSPATH"] = WsPath;
+            CCustomerNetModuleBase.Variables["REPL_CONNECTTRIES"] = "2";
         }
 
         /// <summary>
@@ -39,6 +41,16 @@ namespace ReplicatorModule.Tests
             command.CommandText = sql;
             command.Parameters.AddWithValue("$data", (object)data ?? DBNull.Value);
             return command.ExecuteScalar();
+        }
+
+        public static string ErrorLog()
+        {
+            string text = "";
+            foreach (string file in Directory.GetFiles(WsPath, "*.err"))
+            {
+                text += System.IO.File.ReadAllText(file, Encoding.Unicode);
+            }
+            return text;
         }
 
         public static string File(string name, int length)

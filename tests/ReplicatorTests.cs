@@ -41,5 +41,34 @@ namespace ReplicatorModule.Tests
             Assert.Equal(1, new Replicator().HasFileInReplDocument(args + "/W \"ID=1\""));
             Assert.Equal(0, new Replicator().HasFileInReplDocument(args + "/W \"ID=2\""));
         }
+
+        [Theory]
+        [InlineData("/C DATA /W \"ID=1\" /F a.bin /I", 11)]
+        [InlineData("/T DOCS /W \"ID=1\" /F a.bin /I", 12)]
+        [InlineData("/T DOCS /C DATA /F a.bin /I", 13)]
+        [InlineData("/T DOCS /C DATA /W \"ID=1\" /I", 14)]
+        [InlineData("/T DOCS /C DATA /W \"ID=1\" /F a.bin /I /O", 15)]
+        [InlineData("/T DOCS /C DATA /W \"ID=1\" /F a.bin /I /K 1000", 16)]
+        public void ReplTextcopyRejectsMissingOrContradictingArguments(string arguments, int code)
+        {
+            Assert.Equal(code, new Replicator().ReplTextcopy("/S \"" + Host.WsPath + "\" /D none " + arguments));
+        }
+
+        [Fact]
+        public void ReplTextcopyNeedsTheReplicator()
+        {
+            string args = Host.CreateDatabase("not_replicator");
+            Host.File("not_replicator.bin", 100);
+            CMPNetModule.CCustomerNetModuleBase.Variables["=isReplicator()"] = "FALSE";
+            try
+            {
+                Assert.Equal(2, new Replicator().ReplTextcopy(args + "/W \"ID=1\" /F \"$(WSPATH)/not_replicator.bin\" /I"));
+            }
+            finally
+            {
+                CMPNetModule.CCustomerNetModuleBase.Variables["=isReplicator()"] = "TRUE";
+            }
+            Assert.Equal(0L, Host.Execute("not_replicator", "select count(*) from DOCS"));
+        }
     }
 }
