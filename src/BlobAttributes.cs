@@ -69,8 +69,8 @@ namespace ReplicatorModule
         public override string ToString()
         {
             string myStr;
-            myStr = "MOD=" + ModTime.ToString("yyyy-MM-dd HH:mm:ss") 
-                + ", CREATE=" + CreateTime.ToString("yyyy-MM-dd HH:mm:ss") 
+            myStr = "MOD=" + ModTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) 
+                + ", CREATE=" + CreateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) 
                 + ", ATTRIB=" + Attributes;
             return myStr;
         }

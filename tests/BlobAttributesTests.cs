@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 namespace ReplicatorModule.Tests
@@ -11,7 +12,13 @@ namespace ReplicatorModule.Tests
             DateTime created = new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc);
             DateTime modified = new DateTime(2022, 8, 9, 10, 11, 12, DateTimeKind.Utc);
 
-            BlobAttributes parsed = BlobAttributes.Parse(new BlobAttributes(created, modified, modified, 33).ToString());
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator = ".";
+            string text = new BlobAttributes(created, modified, modified, 33).ToString();
+            CultureInfo.CurrentCulture = culture;
+
+            BlobAttributes parsed = BlobAttributes.Parse(text);
 
             Assert.Equal(created, parsed.CreateTime);
             Assert.Equal(modified, parsed.ModTime);
