@@ -70,7 +70,7 @@ namespace ReplicatorModule
 
                 if (quoteChar != 0)
                 {
-                    if (chars[pos] == quoteChar)
+                    if (pos < chars.Length && chars[pos] == quoteChar)
                     {
                         // closing quote found, so extend the substring end by 1 char
                         subStrEnd++;

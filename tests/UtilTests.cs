@@ -8,12 +8,13 @@ namespace ReplicatorModule.Tests
         [Fact]
         public void ConvertToArgListSplitsOptionsAndValues()
         {
-            List<Arg> args = Util.ConvertToArgList("-smyserver /W \"ID=1 AND NAME='a b'\" /X /I", ReplInfo.GetAllowedCommands());
+            List<Arg> args = Util.ConvertToArgList("-smyserver /W \"ID=1 AND NAME='a b'\" /X /I /F \"a b", ReplInfo.GetAllowedCommands());
 
-            Assert.Equal(3, args.Count);
+            Assert.Equal(4, args.Count);
             Assert.Equal(("s", "myserver"), (args[0].Command, args[0].Value));
             Assert.Equal(("W", "ID=1 AND NAME='a b'"), (args[1].Command, args[1].Value));
             Assert.Equal(("I", (string)null), (args[2].Command, args[2].Value));
+            Assert.Equal(("F", "\"a b"), (args[3].Command, args[3].Value));
         }
 
         [Fact]
