@@ -143,10 +143,14 @@ namespace ReplicatorModule
                     
                     cmd = new SqlCommand(query, conn);
                     cmd.CommandTimeout = this.m_timeout;
-                    int existanceValue = 0;
+                    long existanceValue = 0;
                     try 
                     {
-                        existanceValue = (int)cmd.ExecuteScalar();
+                        object length = cmd.ExecuteScalar();
+                        if (length != null && length != DBNull.Value)
+                        {
+                            existanceValue = Convert.ToInt64(length);
+                        }
                     } 
                     catch 
                     {
@@ -156,7 +160,7 @@ namespace ReplicatorModule
                         
                         Log.WriteInfo(message);
                         
-                        return Existance.DOES_NOT_EXIST;
+                        throw;
                     }
                     
                     string message2 = "Check data length of database" + 

@@ -121,7 +121,7 @@ namespace ReplicatorModule
             catch (Exception e)
             {
                 Log.WriteError(e.ToString());
-                return 0;
+                return ((int)ResultCode.ERROR_SUCCESS_MINUS_ONE);
             }
         }
         #endregion

@@ -40,6 +40,7 @@ namespace ReplicatorModule.Tests
 
             Assert.Equal(1, new Replicator().HasFileInReplDocument(args + "/W \"ID=1\""));
             Assert.Equal(0, new Replicator().HasFileInReplDocument(args + "/W \"ID=2\""));
+            Assert.Equal(-1, new Replicator().HasFileInReplDocument(args + "/W \"NOID=1\""));
         }
 
         [Theory]
