@@ -124,7 +124,7 @@ namespace ReplicatorModule
                 // Chunk, ( k because b and c are taken)
                 else if (arg.Command == OPTION_CHUNK)
                 {
-                    m_chunkSize = long.Parse(arg.Value);
+                    long.TryParse(arg.Value, out m_chunkSize);
                 }
             }
         }
