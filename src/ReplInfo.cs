@@ -195,7 +195,7 @@ namespace ReplicatorModule
         private const string OPTION_BLOBOUT = "O";
         private const string OPTION_CHUNK = "K";
         private const long OPTION_CHUNK_MIN = 1024;
-        private const long OPTION_CHUNK_MAX = 2147483647;
+        private const long OPTION_CHUNK_MAX = int.MaxValue;
 
         private static List<string> m_allowedCommands;
         private bool m_testExistanceOnly;
