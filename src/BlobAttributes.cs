@@ -68,11 +68,9 @@ namespace ReplicatorModule
 
         public override string ToString()
         {
-            string myStr;
-            myStr = "MOD=" + ModTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) 
+            return "MOD=" + ModTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) 
                 + ", CREATE=" + CreateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) 
                 + ", ATTRIB=" + Attributes;
-            return myStr;
         }
     }
 

@@ -65,7 +65,7 @@ namespace ReplicatorModule
             //database
             if (!m_serverTriesMap.ContainsKey(m_server))
             {
-                m_serverTriesMap[m_server] = (long)0;
+                m_serverTriesMap[m_server] = 0;
             }
             long tries = m_serverTriesMap[m_server];           
             DateTime currentDateTime = DateTime.Now;
@@ -184,8 +184,7 @@ namespace ReplicatorModule
                     query = "select COUNT(*) from " +  table + " where " + whereString;
                     cmd = new SqlCommand(query, conn);
                     cmd.CommandTimeout = this.m_timeout;
-                    int resultCount = 0;
-                    resultCount = (int)cmd.ExecuteScalar();
+                    int resultCount = (int)cmd.ExecuteScalar();
 
                     if (resultCount == 0)
                     {
@@ -527,7 +526,7 @@ namespace ReplicatorModule
                      
                         cmd = new SqlCommand(timestampStatement, conn);
                         cmd.CommandTimeout = this.m_timeout;
-                        cmd.Parameters.AddWithValue("@Attrib", blobAttributes.ToString() ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@Attrib", blobAttributes.ToString());
                         cmd.ExecuteNonQuery();
 
                         Log.WriteLogMsg("Data copied into SQL Server " + datatype 

@@ -146,7 +146,7 @@ namespace ReplicatorModule
         {
             if (m_isFirstCall)
             {
-                Assembly thisExe = System.Reflection.Assembly.GetExecutingAssembly();
+                Assembly thisExe = Assembly.GetExecutingAssembly();
                 AssemblyName name = thisExe.GetName();
                 AssemblyDescriptionAttribute descriptionAttr = (AssemblyDescriptionAttribute)Attribute.GetCustomAttribute(thisExe, typeof(AssemblyDescriptionAttribute));
 

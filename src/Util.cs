@@ -163,7 +163,7 @@ namespace ReplicatorModule
             }
 
             // save the last arg if there is one
-            if (cmdCheck != null && IsAllowedCommand(cmdCheck, allowedCommands, out string remainder, out string _))
+            if (cmdCheck != null && IsAllowedCommand(cmdCheck, allowedCommands, out _, out _))
             {
                 argList.Add(new Arg(cmdCheck, null));
             }
