@@ -35,10 +35,10 @@ namespace ReplicatorModule
             }
             string firstDate = input.Substring(pos, n - pos);
 
-            DateTime ModTime = DateTime.Parse(firstDate, dtfi);
-            ModTime = ModTime.ToLocalTime();
+            DateTime modTime = DateTime.Parse(firstDate, dtfi);
+            modTime = modTime.ToLocalTime();
 
-            DateTime LastAccessTime = ModTime;
+            DateTime lastAccessTime = modTime;
 
             pos = input.IndexOf("CREATE=");
             if (pos < 0)
@@ -52,8 +52,8 @@ namespace ReplicatorModule
                 return null;
             }
             string secondDate = input.Substring(pos, n - pos);
-            DateTime CreateTime = DateTime.Parse(secondDate, dtfi);
-            CreateTime = CreateTime.ToLocalTime();
+            DateTime createTime = DateTime.Parse(secondDate, dtfi);
+            createTime = createTime.ToLocalTime();
 
             pos = input.IndexOf("ATTRIB=");
             if (pos < 20)
@@ -63,7 +63,7 @@ namespace ReplicatorModule
             pos += "ATTRIB=".Length;
             long attributes = long.Parse(input.Substring(pos));
 
-            return new BlobAttributes(CreateTime, ModTime, LastAccessTime, attributes );
+            return new BlobAttributes(createTime, modTime, lastAccessTime, attributes );
         }
 
         public override string ToString()
